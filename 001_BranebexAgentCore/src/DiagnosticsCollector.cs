@@ -11,7 +11,7 @@ public sealed class DiagnosticsCollector
 
     public DiagnosticSnapshot Capture()
     {
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         var now = DateTimeOffset.UtcNow;
         double cpuMs = (process.TotalProcessorTime - _previousCpu).TotalMilliseconds;
         double elapsedMs = (now - _previousTime).TotalMilliseconds;
