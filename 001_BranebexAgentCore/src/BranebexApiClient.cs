@@ -27,7 +27,7 @@ public sealed class BranebexApiClient
     {
         using var response = await _http.PostAsJsonAsync(Url(serverUrl, "/api/agent/pairings/start"), new { installationId, deviceName }, JsonOptions, cancellationToken);
         await EnsureSuccessAsync(response, cancellationToken);
-        return await response.Content.ReadFromJsonAsync<PairingTicket>(JsonOptions, cancellationToken)!;
+        return (await response.Content.ReadFromJsonAsync<PairingTicket>(JsonOptions, cancellationToken))!;
     }
 
     public async Task<PairingResult> PollPairingAsync(string serverUrl, PairingTicket ticket, CancellationToken cancellationToken = default)
