@@ -37,7 +37,7 @@ public sealed class BranebexApiClient
         using var response = await _http.SendAsync(request, cancellationToken);
         if (response.StatusCode == System.Net.HttpStatusCode.Accepted)
         {
-            return new PairingResult("pending", null, null, null, null, null, null);
+            return new PairingResult("pending");
         }
 
         await EnsureSuccessAsync(response, cancellationToken);
